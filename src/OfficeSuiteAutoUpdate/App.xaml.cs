@@ -6,7 +6,6 @@ using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
 using AutoUpdate;
-using AutoUpdate.Commands;
 using AutoUpdate.CustomNotifications;
 using AutoUpdate.DIConfig;
 using AutoUpdate.Notifications;
@@ -19,7 +18,7 @@ using log4net.Repository.Hierarchy;
 using Microsoft.Toolkit.Uwp.Notifications;
 using Microsoft.Win32.SafeHandles;
 using QuareFen.Configuration;
-using MiraLor.Utils.Analytics;
+using MSAppNS.Utils.Analytics;
 using QuareFen.Core;
 using QuareFen.Core.Contracts.Interfaces;
 using QuareFen.Firebase.Listener;
@@ -29,14 +28,12 @@ using QuareFen.Firebase.Storage.Migrations;
 using QuareFen.Storage.SQLite;
 using QuareFen.Storage.SQLite.Implementation;
 using QuareFen.Telemetry;
-using MiraLor.Controls.Dialogs.Login.Bag;
-using MiraLor.Firebase;
-using MiraLor.MSConnect;
-using MiraLor.Settings;
-using MiraLor.TagManager;
-using MiraLor.TagManager.Providers;
-using MiraLor.TagManager.Providers.PurchaseNotification;
-using MiraLor.Utils;
+using MSAppNS.Firebase;
+using MSAppNS.MSConnect;
+using MSAppNS.TagManager;
+using MSAppNS.TagManager.Providers;
+using MSAppNS.TagManager.Providers.PurchaseNotification;
+using MSAppNS.Utils;
 using NativeWrappers;
 using OfficeSuite.Settings;
 using OfficeSuiteAutoUpdate.CustomNotifications.PurchaseNotification;
@@ -48,17 +45,16 @@ using Firebase.Cloud.Messaging.Components.GcmDriver;
 using Firebase.Cloud.Messaging.Components.GcmDriver.Crypto;
 using Firebase.Cloud.Messaging.Engine;
 using Firebase.Cloud.Messaging.Register;
-using MiraLor;
+using MSAppNS;
 using QuareFen.Firebase.Listener;
 using QuareFen.Logging;
 using QuareFen.Storage.SQLite.Migrations;
-using MiraLor.MSConnect;
-using MiraLor.Settings;
-using MiraLor.TagManager;
-using MiraLor.TagManager.Providers;
-using MiraLor.TagManager.Providers.PurchaseNotification;
-using MiraLor.Utils;
-using MiraLor.Utils.Analytics;
+using MSAppNS.MSConnect;
+using MSAppNS.TagManager;
+using MSAppNS.TagManager.Providers;
+using MSAppNS.TagManager.Providers.PurchaseNotification;
+using MSAppNS.Utils;
+using MSAppNS.Utils.Analytics;
 
 
 namespace OfficeSuiteAutoUpdate
@@ -103,7 +99,7 @@ namespace OfficeSuiteAutoUpdate
         private string downloadsFolder = string.Empty;
 
         private readonly ITelemetry telemetry;
-        private readonly MiraLor.Logging.Logger logger;
+        private readonly MSAppNS.Logging.Logger logger;
         private MessagesDebouncer subscriptionMessagesDebouncer;
         /// <summary>
         /// Guards against overlapping purchase refreshes. It is read and written only in the
@@ -138,7 +134,7 @@ namespace OfficeSuiteAutoUpdate
             "OS-Windows-Wpf")
         {
             Log.WriteRelease(TAG, "Instantiating OfficeSuite App.");
-            logger = new MiraLor.Logging.Logger();
+            logger = new MSAppNS.Logging.Logger();
             telemetry = MsTelemetry.Instance;
             // Subscription messages go through the debouncer. A refresh is started from its
             // ExecuteAction, not from each message.

@@ -8,7 +8,6 @@ using AutoUpdate.CustomNotifications;
 using QuareFen.Configuration.LocalStorageSettings;
 using MSAppNS.InstanceRunner;
 using MSAppNS.MSConnect;
-using MSAppNS.MSConnect.Upgrade;
 using MSAppNS.TagManager.Providers;
 using MSAppNS.TagManager.Providers.PurchaseNotification;
 using MSAppNS.Utils;
@@ -73,7 +72,7 @@ namespace OfficeSuiteAutoUpdate.CustomNotifications.PurchaseNotification
 
         public void Dispose()
         {
-            // The config Changed handler is never removed here.
+            abandonedPurchaseConfigProvider.Changed -= AbandonedPurchaseConfigProvider_Changed;
             settingsSubscription?.Dispose();
             notificationTimer.Stop();
             notificationTimer.Dispose();

@@ -1,0 +1,12 @@
+namespace AutoUpdate
+{
+    /// <summary>
+    /// Keys of the updater's texts in AutoUpdateResources.xaml.
+    /// </summary>
+    public static class AutoUpdateStringsKeys
+    {
+        public const string AppUpToDAte = "AppUpToDAte";
+        public const string NewUpdateAvailable = "NewUpdateAvailable";
+        public const string NewUpdateAvailableTooltip = "NewUpdateAvailableTooltip";
+    }
+}
