@@ -311,13 +311,13 @@ namespace OfficeSuiteAutoUpdate
 
                     keyProvider = new FcmKeyProvider();
                     break;
-                case NotificationMode.WebPush:
+                case NotificationMode.Pull:
                     gcmSenderId = new GcmClientConfiguration();
                     firebaseRegister = new FcmSubscribe(gcmSenderId.SenderId, MSConnect.Instance);
 
                     keyProvider = new FcmKeyProvider();
                     break;
-                case NotificationMode.Pull:
+                case NotificationMode.WebPush:
                     gcmSenderId = new WebPushClientConfiguration();
                     var msConnectInfoSender = new WebPushInfoSender(MSConnect.Instance.Api);
                     firebaseRegister = new WebPushSubscription(
