@@ -46,15 +46,8 @@ using Firebase.Cloud.Messaging.Components.GcmDriver.Crypto;
 using Firebase.Cloud.Messaging.Engine;
 using Firebase.Cloud.Messaging.Register;
 using MSAppNS;
-using QuareFen.Firebase.Listener;
 using QuareFen.Logging;
 using QuareFen.Storage.SQLite.Migrations;
-using MSAppNS.MSConnect;
-using MSAppNS.TagManager;
-using MSAppNS.TagManager.Providers;
-using MSAppNS.TagManager.Providers.PurchaseNotification;
-using MSAppNS.Utils;
-using MSAppNS.Utils.Analytics;
 
 
 namespace OfficeSuiteAutoUpdate
