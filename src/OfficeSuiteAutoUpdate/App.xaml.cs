@@ -131,7 +131,7 @@ namespace OfficeSuiteAutoUpdate
             telemetry = MsTelemetry.Instance;
             // Subscription messages go through the debouncer. A refresh is started from its
             // ExecuteAction, not from each message.
-            subscriptionMessagesDebouncer = new QuareFen.Core.MessagesDebouncer(new MainThreadDispatcher());
+            subscriptionMessagesDebouncer = new MessagesDebouncer(new MainThreadDispatcher());
         }
 
         protected override string PipeServerName => "063A4106-F0C9-4743-B012-5C646C6C6210";
@@ -329,8 +329,7 @@ namespace OfficeSuiteAutoUpdate
                 store,
                 firebaseLogger,
                 keyProvider);
-            var listener = new FirebaseListener(gcmClient, sequencedTaskRunner, logger);
-            return listener;
+            return new FirebaseListener(gcmClient, sequencedTaskRunner, logger);
         }
 
         /// <summary>
@@ -340,9 +339,7 @@ namespace OfficeSuiteAutoUpdate
         private string GetGcmDbConnectionString()
         {
             var connectionStringBuilder = new ConnectionStringBuilder();
-            var gcmDbConnectionString =
-                connectionStringBuilder.GetConnectionString(PathConstants.GcmDbFile, ConnectionOptions.Default);
-            return gcmDbConnectionString;
+            return connectionStringBuilder.GetConnectionString(PathConstants.GcmDbFile, ConnectionOptions.Default);
         }
 
         /// <summary>
@@ -360,10 +357,8 @@ namespace OfficeSuiteAutoUpdate
 
             var sentryAppender = CreateSentryAppender(Level.Error);
             logger.AddAppender(sentryAppender);
-            
-            var log = new LogImpl(logger);
 
-            return log;
+            return new LogImpl(logger);
         }
 
         private log4net.Repository.Hierarchy.Logger CreateLog4netLogger(Hierarchy hierarchy, string loggerName)
