@@ -107,15 +107,15 @@ namespace OfficeSuiteAutoUpdate.CustomNotifications.PurchaseNotification
                 }
                 else
                 {
-                    var appsWithMaximazedWindow = GetAppsWithMaximazedWindow(runningOfficeSuiteApps);
+                    var appsWithNonMinimizedWindow = GetAppsWithNonMinimizedWindow(runningOfficeSuiteApps);
 
                     Process appToActivate = null;
 
-                    if (appsWithMaximazedWindow.Count > 0)
+                    if (appsWithNonMinimizedWindow.Count > 0)
                     {
                         // A non-minimized window of the same program as the cart wins. Otherwise
                         // the first running suite app is used, minimized or not.
-                        appToActivate = appsWithMaximazedWindow.FirstOrDefault(app => app.ProcessName == cartSettings.ProcessName);
+                        appToActivate = appsWithNonMinimizedWindow.FirstOrDefault(app => app.ProcessName == cartSettings.ProcessName);
                     }
 
                     if (appToActivate == null)
@@ -143,9 +143,9 @@ namespace OfficeSuiteAutoUpdate.CustomNotifications.PurchaseNotification
             }
         }
 
-        private List<Process> GetAppsWithMaximazedWindow(IEnumerable<Process> runningOfficeSuiteApps)
+        private List<Process> GetAppsWithNonMinimizedWindow(IEnumerable<Process> runningOfficeSuiteApps)
         {
-            List<Process> appsWithMaximizedWindow = new List<Process>();
+            List<Process> appsWithNonMinimizedWindow = new List<Process>();
 
             foreach (var app in runningOfficeSuiteApps)
             {
@@ -153,11 +153,11 @@ namespace OfficeSuiteAutoUpdate.CustomNotifications.PurchaseNotification
                 // maximized ones.
                 if (!app.MainWindowHandle.IsIconic())
                 {
-                    appsWithMaximizedWindow.Add(app);
+                    appsWithNonMinimizedWindow.Add(app);
                 }
             }
 
-            return appsWithMaximizedWindow;
+            return appsWithNonMinimizedWindow;
         }
 
         private void LaunchNewApp(IAbandonedPurchaseSettings cartSettings)
