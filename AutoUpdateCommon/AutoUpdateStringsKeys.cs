@@ -5,7 +5,7 @@ namespace AutoUpdate
     /// </summary>
     public static class AutoUpdateStringsKeys
     {
-        public const string AppUpToDAte = "AppUpToDAte";
+        public const string AppUpToDate = "AppUpToDate";
         public const string NewUpdateAvailable = "NewUpdateAvailable";
         public const string NewUpdateAvailableTooltip = "NewUpdateAvailableTooltip";
     }

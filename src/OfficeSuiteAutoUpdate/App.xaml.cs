@@ -114,7 +114,7 @@ namespace OfficeSuiteAutoUpdate
 
         protected override string BalloonNotificationIconPath { get; } = "/OfficeSuite.ico";
 
-        protected override string UpToDateStringKey { get; } = AutoUpdateStringsKeys.AppUpToDAte;
+        protected override string UpToDateStringKey { get; } = AutoUpdateStringsKeys.AppUpToDate;
 
         protected override string NewUpdateAvailableStringKey { get; } = AutoUpdateStringsKeys.NewUpdateAvailable;
 
