@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using MSAppNS.TagManager.Providers.PurchaseNotification;
+using MSAppNS.Utils;
 using MSAppNS.Utils.Analytics;
 using OfficeSuite.Settings;
 using OfficeSuiteAutoUpdate.CustomNotifications.PurchaseNotification;
@@ -44,7 +45,8 @@ namespace OfficeSuiteAutoUpdate.Tests
         }
 
         private PurchaseNotificationService CreateService() =>
-            new PurchaseNotificationService(repository, config, new MSGA4AnalyticsImpl(), new[] { "Documents" }, 30);
+            new PurchaseNotificationService(repository, config, new MSGA4AnalyticsImpl(), new[] { "Documents" },
+                AppConfiguration.PurchaseNotificationDelayInSeconds);
 
         private class Subscription : IDisposable
         {
